@@ -17,4 +17,4 @@ for _ in $(seq 100); do
     sleep 0.2
 done
 # The standard retry mode keeps the refused-certificate case short.
-AWS_RETRY_MODE=standard S3_TEST_CERT="$tmp/cert.pem" dotnet test "$@"
+AWS_RETRY_MODE=standard S3_TEST_CERT="$tmp/cert.pem" dotnet test

@@ -134,11 +134,14 @@ namespace Allevik.Tests
             var settings = Path.Combine(AppContext.BaseDirectory, "appsettings.CertTest.json");
             Environment.SetEnvironmentVariable("ASPNETCORE_ENVIRONMENT", "CertTest");
             Environment.SetEnvironmentVariable("S3_CERT_PATH", null);
+            void UseCertificate(string path) => File.WriteAllText(settings,
+                $"{{\"AppSetting\":{{\"S3Storage\":{{\"CertificatePath\":\"{path.Replace("\\", "\\\\")}\"}}}}}}");
+            const string https = "https://testing:testing@127.0.0.1:9443/allevik";
             var key = NewKey() + "secure.dat";
             try
             {
-                File.WriteAllText(settings, "{\"AppSetting\":{\"S3Storage\":{\"CertificatePath\":\"missing.pem\"}}}");
-                using (var refused = Provider("https://testing:testing@127.0.0.1:9443/allevik"))
+                UseCertificate("missing.pem");
+                using (var refused = Provider(https))
                 {
                     var error = await Assert.ThrowsAnyAsync<Exception>(() => refused.IsExistAsync(key));
                     while (error != null && !(error is AuthenticationException))
@@ -148,9 +151,8 @@ namespace Allevik.Tests
                     Assert.NotNull(error);
                 }
 
-                var certificate = Environment.GetEnvironmentVariable("S3_TEST_CERT").Replace("\\", "\\\\");
-                File.WriteAllText(settings, $"{{\"AppSetting\":{{\"S3Storage\":{{\"CertificatePath\":\"{certificate}\"}}}}}}");
-                using (var trusted = Provider("https://testing:testing@127.0.0.1:9443/allevik"))
+                UseCertificate(Environment.GetEnvironmentVariable("S3_TEST_CERT"));
+                using (var trusted = Provider(https))
                 {
                     await trusted.PutAsync(new MemoryStream(new byte[] { 1 }), key);
                     Assert.True(await trusted.IsExistAsync(key));
