@@ -68,7 +68,7 @@ namespace S3TestApp
             }
 
             Console.WriteLine($"读取刚才上传的文件{fileFullName}...");
-            var imageStream = await Storage.ReadAsync(fileFullName);
+            using var imageStream = await Storage.ReadAsync(fileFullName);
 
             // Only the byte count is compared, not the content.
             if (StreamToByteArray(imageStream).Length != streamBytes.Length)

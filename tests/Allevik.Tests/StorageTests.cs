@@ -1,6 +1,7 @@
 using Allevik.Framework.FileStorages.S3Storage;
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Security.Authentication;
 using System.Threading.Tasks;
@@ -90,6 +91,16 @@ namespace Allevik.Tests
 
             Assert.Equal(new[] { dir + "a", dir + "b" }, await storage.GetFilesAsync(dir));
             Assert.Equal(new[] { dir + "sub/" }, await storage.GetDirectoriesAsync(dir));
+
+            // One listing page holds 1000 entries; files and folders alternate past its end.
+            var paged = NewKey();
+            await Parallel.ForEachAsync(Enumerable.Range(0, 501), async (i, _) =>
+            {
+                await storage.PutAsync(new MemoryStream(new byte[] { 1 }), $"{paged}{i:D4}");
+                await storage.PutAsync(new MemoryStream(new byte[] { 1 }), $"{paged}{i:D4}d/x");
+            });
+            Assert.Equal(501, (await storage.GetFilesAsync(paged)).Count);
+            Assert.Equal(501, (await storage.GetDirectoriesAsync(paged)).Count);
         }
 
         [Fact]
@@ -138,17 +149,21 @@ namespace Allevik.Tests
                 $"{{\"AppSetting\":{{\"S3Storage\":{{\"CertificatePath\":\"{path.Replace("\\", "\\\\")}\"}}}}}}");
             const string https = "https://testing:testing@127.0.0.1:9443/allevik";
             var key = NewKey() + "secure.dat";
+            async Task AssertRefused(S3StorageProvider storage)
+            {
+                var error = await Assert.ThrowsAnyAsync<Exception>(() => storage.IsExistAsync(key));
+                while (error != null && !(error is AuthenticationException))
+                {
+                    error = error.InnerException;
+                }
+                Assert.NotNull(error);
+            }
             try
             {
                 UseCertificate("missing.pem");
                 using (var refused = Provider(https))
                 {
-                    var error = await Assert.ThrowsAnyAsync<Exception>(() => refused.IsExistAsync(key));
-                    while (error != null && !(error is AuthenticationException))
-                    {
-                        error = error.InnerException;
-                    }
-                    Assert.NotNull(error);
+                    await AssertRefused(refused);
                 }
 
                 UseCertificate(Environment.GetEnvironmentVariable("S3_TEST_CERT"));
@@ -157,10 +172,24 @@ namespace Allevik.Tests
                     await trusted.PutAsync(new MemoryStream(new byte[] { 1 }), key);
                     Assert.True(await trusted.IsExistAsync(key));
                 }
+
+                UseCertificate("");
+                Environment.SetEnvironmentVariable("S3_CERT_PATH", Environment.GetEnvironmentVariable("S3_TEST_CERT"));
+                using (var fromEnvironment = Provider(https))
+                {
+                    Assert.True(await fromEnvironment.IsExistAsync(key));
+                }
+
+                // The certificate names 127.0.0.1 alone.
+                using (var otherName = Provider(https.Replace("127.0.0.1", "localhost")))
+                {
+                    await AssertRefused(otherName);
+                }
             }
             finally
             {
                 Environment.SetEnvironmentVariable("ASPNETCORE_ENVIRONMENT", null);
+                Environment.SetEnvironmentVariable("S3_CERT_PATH", null);
                 File.Delete(settings);
             }
         }

@@ -46,7 +46,7 @@ namespace Allevik.Framework.FileStorages.S3Storage
                     };
 
                     // HTTPS 연결인 경우 SSL 인증서 검증 설정
-                    if (_connectionString.IsSecure && !string.IsNullOrEmpty(_s3Settings.CertificatePath))
+                    if (_connectionString.IsSecure && FindCertificatePath() != null)
                     {
                         clientConfig.UseHttp = false;
 
@@ -151,13 +151,20 @@ namespace Allevik.Framework.FileStorages.S3Storage
                 Delimiter = "/"
             };
 
-            var res = await S3Client.ListObjectsV2Async(listObjectsRequest, cancellationToken);
             var objCollection = new List<string>();
+            ListObjectsV2Response res;
 
-            foreach (var obj in res.S3Objects)
+            do
             {
-                objCollection.Add(obj.Key);
-            }
+                res = await S3Client.ListObjectsV2Async(listObjectsRequest, cancellationToken);
+
+                foreach (var obj in res.S3Objects)
+                {
+                    objCollection.Add(obj.Key);
+                }
+
+                listObjectsRequest.ContinuationToken = res.NextContinuationToken;
+            } while (res.IsTruncated);
 
             return objCollection;
         }
@@ -171,8 +178,17 @@ namespace Allevik.Framework.FileStorages.S3Storage
                 Delimiter = "/"
             };
 
-            var res = await S3Client.ListObjectsV2Async(listObjectsRequest, cancellationToken);
-            return res.CommonPrefixes;
+            var directories = new List<string>();
+            ListObjectsV2Response res;
+
+            do
+            {
+                res = await S3Client.ListObjectsV2Async(listObjectsRequest, cancellationToken);
+                directories.AddRange(res.CommonPrefixes);
+                listObjectsRequest.ContinuationToken = res.NextContinuationToken;
+            } while (res.IsTruncated);
+
+            return directories;
         }
 
         public (DateTime lastModified, long contentLength, string key) GetObjectStat(string path, CancellationToken cancellationToken = default)
@@ -230,6 +246,12 @@ namespace Allevik.Framework.FileStorages.S3Storage
                 if (sslPolicyErrors == SslPolicyErrors.None)
                 {
                     return true;
+                }
+
+                // 호스트 이름 불일치는 신뢰할 수 있는 인증서로도 허용하지 않음
+                if ((sslPolicyErrors & SslPolicyErrors.RemoteCertificateNameMismatch) != 0)
+                {
+                    return false;
                 }
 
                 lock (_certificateLock)
@@ -389,7 +411,7 @@ namespace Allevik.Framework.FileStorages.S3Storage
             {
                 var configuration = new ConfigurationBuilder()
                     .SetBasePath(AppContext.BaseDirectory)
-                    .AddJsonFile("appsettings.json", optional: true, reloadOnChange: true)
+                    .AddJsonFile("appsettings.json", optional: true, reloadOnChange: false)
                     .AddJsonFile($"appsettings.{Environment.GetEnvironmentVariable("ASPNETCORE_ENVIRONMENT")}.json", optional: true)
                     .Build();
 
