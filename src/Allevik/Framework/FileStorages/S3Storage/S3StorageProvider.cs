@@ -263,22 +263,22 @@ namespace Allevik.Framework.FileStorages.S3Storage
                 }
 
                 // 신뢰할 수 있는 인증서들과 비교
-                using (var chain1 = new X509Chain())
+                using (var trustChain = new X509Chain())
                 {
                     // 체인 정책 설정
-                    chain1.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
-                    chain1.ChainPolicy.VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority;
+                    trustChain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+                    trustChain.ChainPolicy.VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority;
 
                     // 신뢰할 수 있는 인증서들을 추가
                     lock (_certificateLock)
                     {
                         foreach (var trustedCert in _trustedCertificates)
                         {
-                            chain1.ChainPolicy.ExtraStore.Add(trustedCert);
+                            trustChain.ChainPolicy.ExtraStore.Add(trustedCert);
                         }
                     }
 
-                    if (!chain1.Build(certificate))
+                    if (!trustChain.Build(certificate))
                     {
                         return false;
                     }
@@ -286,7 +286,7 @@ namespace Allevik.Framework.FileStorages.S3Storage
                     // 체인에 신뢰할 수 있는 인증서가 포함되어 있는지 확인
                     lock (_certificateLock)
                     {
-                        foreach (var element in chain1.ChainElements)
+                        foreach (var element in trustChain.ChainElements)
                         {
                             if (_trustedCertificates.Exists(c => c.Thumbprint == element.Certificate.Thumbprint))
                             {
