@@ -68,12 +68,12 @@ namespace S3TestApp
             }
 
             Console.WriteLine($"读取刚才上传的文件{fileFullName}...");
-            using var imageStream = await Storage.ReadAsync(fileFullName);
+            using var downloadStream = await Storage.ReadAsync(fileFullName);
 
             // Only the byte count is compared, not the content.
-            if (StreamToByteArray(imageStream).Length != streamBytes.Length)
+            if (StreamToByteArray(downloadStream).Length != streamBytes.Length)
             {
-                Console.WriteLine($"上传文件{streamBytes.Length.ToString()}与下载文件{imageStream.Length.ToString()}大小检测未通过");
+                Console.WriteLine($"上传文件{streamBytes.Length.ToString()}与下载文件{downloadStream.Length.ToString()}大小检测未通过");
                 return;
             }
 
